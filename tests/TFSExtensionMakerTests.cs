@@ -61,7 +61,7 @@ namespace Program.Tests
             using (var window = new Form1())
             {
                 window.Show();
-                Assert.Equal("TFS Extension Maker v1.0.0", window.Text.Substring(0, 26));
+                Assert.StartsWith("TFS Extension Maker v1.0.0", window.Text);
                 Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), window.Controls.Find("txtOutputFolder", true)[0].Text);
             }
         }
