@@ -30,8 +30,7 @@ namespace Program.Tests
             var start = new ProcessStartInfo("mono", "\"" + Path(exe) + "\" " + arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardOutput = true
             };
             for (int index = 0; index < environment.Length; index += 2)
             {
@@ -39,7 +38,7 @@ namespace Program.Tests
             }
             using (Process process = Process.Start(start))
             {
-                output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
