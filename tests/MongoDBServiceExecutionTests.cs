@@ -26,6 +26,11 @@ namespace Program.Tests
             File.WriteAllText(config, "storage:\r\n    dbPath: D:\\data\r\n");
             Built.Run("MongoDBServiceExecution.exe", string.Empty, out output, "ProgramW6432", programFiles, "MONO_IOMAP", "all");
             Assert.Equal("storage:\r\n    dbPath: D:\\data\r\n", File.ReadAllText(config));
+
+            // With no MongoDB folder yet, the config is still written to Server\3.4.
+            string newProgramFiles = Built.NewFolder();
+            Built.Run("MongoDBServiceExecution.exe", string.Empty, out output, "ProgramW6432", newProgramFiles, "MONO_IOMAP", "all");
+            Assert.True(File.Exists(Path.Combine(newProgramFiles, "MongoDB", "Server", "3.4", "mongod.cfg")));
         }
     }
 }

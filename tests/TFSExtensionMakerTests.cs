@@ -39,6 +39,10 @@ namespace Program.Tests
 
             Assert.Equal(1, Built.Run("TFSExtensionMaker.exe", arguments + " --override false", out output));
             Assert.Contains("Output file with same name already exists fenretor-mr.iGVSO-OnPremFeatureProject-abc-0.1.0.vsix", output);
+
+            // tfx refuses an id with a dot and writes no package, so the build fails.
+            Assert.Equal(1, Built.Run("TFSExtensionMaker.exe", "--baseuri http://localhost:8028/ --out " + folder + " --customid x.y", out output));
+            Assert.Contains("Error occured: ", output);
         }
 
         [Theory]

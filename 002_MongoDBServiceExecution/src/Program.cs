@@ -40,6 +40,8 @@ namespace MongoDBServiceExecution
                     {
                         if (resource != null)
                         {
+                            // The Server\3.4 folder may not exist yet.
+                            Directory.CreateDirectory(mongoConfig.DirectoryName);
                             using (Stream file = File.Create(mongoConfigPath))
                             {
                                 resource.Seek(0, SeekOrigin.Begin);
@@ -105,10 +107,11 @@ namespace MongoDBServiceExecution
                 {
                     ServiceController ctrl = new ServiceController(serviceName);
 
-                    // A service in StopPending is also sent Start.
+                    // A service in StopPending is waited on until it has stopped, then sent Start.
                     if (ctrl.Status.Equals(ServiceControllerStatus.Stopped) ||
                         ctrl.Status.Equals(ServiceControllerStatus.StopPending))
                     {
+                        ctrl.WaitForStatus(ServiceControllerStatus.Stopped);
                         ctrl.Start();
                     }
                 }
@@ -133,10 +136,12 @@ namespace MongoDBServiceExecution
                         Microsoft.Win32.RegistryView.Registry32);
                 // Opening HKLM Winlogon for writing throws SecurityException unless the process is
                 // elevated, so reaching the next line is the admin check. The returned key is not
-                // otherwise used.
-                key = key.OpenSubKey(keyName, true);
-
-                return true;
+                // otherwise used, and both keys are closed.
+                using (key)
+                using (key.OpenSubKey(keyName, true))
+                {
+                    return true;
+                }
 
             }
             catch (SecurityException)

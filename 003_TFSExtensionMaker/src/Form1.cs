@@ -92,13 +92,16 @@ namespace TFSExtensionMaker
                 this.txtOutputFolder.Focus();
                 return;
             }
+            // The task reads the parsed URI and this folder rather than the text boxes, which belong
+            // to the UI thread.
+            string outputFolder = this.txtOutputFolder.Text;
             // Created unstarted so the controls can be locked before the work begins.
             var t = new Task(() =>
             {
                 try
                 {
-                    OperationResult result = this.ExtMakerCore(this.txtBaseUri.Text,
-                                                               this.txtOutputFolder.Text);
+                    OperationResult result = this.ExtMakerCore(uri.ToString(),
+                                                               outputFolder);
                     // The first pass never overwrites; a second call with overrideFile set runs
                     // only after the user agrees.
                     if (result.Result == ExtMakerResult.ExtensionAlreadyExists)
@@ -112,6 +115,7 @@ namespace TFSExtensionMaker
                             {
                                 if (MessageBox.Show(this, "VSIX extension already exists in output folder. Do you want to overwrite?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
                                 {
+                                    this.progressBar1.Visible = false;
                                     this.txtOutputFolder.Focus();
                                     cancelled = true;
                                 }
@@ -126,12 +130,13 @@ namespace TFSExtensionMaker
 
                             if (MessageBox.Show(this, "VSIX extension already exists in output folder. Do you want to overwrite?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
                             {
+                                this.progressBar1.Visible = false;
                                 this.txtOutputFolder.Focus();
                                 return;
                             }
                         }
-                        result = this.ExtMakerCore(this.txtBaseUri.Text,
-                                            this.txtOutputFolder.Text,
+                        result = this.ExtMakerCore(uri.ToString(),
+                                            outputFolder,
                                             true);
                     }
                     if (result.Result == ExtMakerResult.Success)
@@ -287,7 +292,7 @@ namespace TFSExtensionMaker
         /// <summary>
         /// Returns ExtensionAlreadyExists without touching disk when the package exists and
         /// overrideFile is false; otherwise builds it in a temp folder and returns Success with the
-        /// output path in Tag.
+        /// output path in Tag, or Failed with the reason when the package cannot be copied there.
         /// </summary>
         public OperationResult ExtMakerCore(string baseUri,
                                                           string outputPath,
@@ -438,10 +443,12 @@ namespace TFSExtensionMaker
             });
             // Waits for tfx so the package exists before it is copied out.
             process.WaitForExit();
+            process.Close();
             // tfx writes the package into its working folder, and this path only matches if the
             // name it picks equals VSIX_OUTPUT_FILENAME built from the same publisher, id and
             // version.
             string vsixFilePath = Path.Combine(Path.Combine(tempFolder, DIR_NODE_NAME), outputFilename);
+            OperationResult result = new OperationResult(ExtMakerResult.Success, outputFilePath);
             try
             {
                 File.Copy(vsixFilePath, outputFilePath, true);
@@ -450,6 +457,7 @@ namespace TFSExtensionMaker
             {
                 Console.WriteLine(err.Message);
                 Environment.ExitCode = 1;
+                result = new OperationResult(ExtMakerResult.Failed) { Message = err.Message };
             }
             try
             {
@@ -460,7 +468,7 @@ namespace TFSExtensionMaker
             catch
             {
             }
-            return new OperationResult(ExtMakerResult.Success, outputFilePath);
+            return result;
         }
     }
 }

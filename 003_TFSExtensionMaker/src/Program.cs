@@ -92,7 +92,7 @@ namespace TFSExtensionMaker
                             token = args[index];
                             if (token.StartsWith("--"))
                             {
-                                if (tokenProcessed.Contains(token))
+                                if (tokenProcessed.Contains(token.ToLower()))
                                 {
                                     Console.WriteLine("Error: Duplicate tokens found " + token);
                                     Environment.ExitCode = 1;
@@ -102,7 +102,7 @@ namespace TFSExtensionMaker
                                 // Flag names match case-insensitively, e.g. "--OUT" sets "--out".
                                 if (paramList.ContainsKey(token.ToLower()))
                                 {
-                                    tokenProcessed.Add(token);
+                                    tokenProcessed.Add(token.ToLower());
                                     tokenKey = token.ToLower();
                                     continue;
                                 }
@@ -248,9 +248,12 @@ namespace TFSExtensionMaker
                     regKeyLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 }
 
-                regKeyLM = regKeyLM.OpenSubKey(Path, true);
-
-                return true;
+                // Both keys are closed; only opening the subkey for writing matters.
+                using (regKeyLM)
+                using (regKeyLM.OpenSubKey(Path, true))
+                {
+                    return true;
+                }
             }
             catch (System.Security.SecurityException)
             {
