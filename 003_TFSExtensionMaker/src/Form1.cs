@@ -70,7 +70,7 @@ namespace TFSExtensionMaker
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnGenerate_Click(object sender, EventArgs e)
         {
             // Placeholder only; TryCreate overwrites it, and the URL is never used when validation
             // fails.
@@ -170,7 +170,7 @@ namespace TFSExtensionMaker
                                 this.txtBaseUri.ReadOnly = false;
                                 this.txtOutputFolder.ReadOnly = false;
                                 this.btnBrowse.Enabled = true;
-                                this.button1.Enabled = true;
+                                this.btnGenerate.Enabled = true;
                                 MessageBox.Show(this, "Error occured: " + result.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             });
                         }
@@ -181,7 +181,7 @@ namespace TFSExtensionMaker
                             this.txtBaseUri.ReadOnly = false;
                             this.txtOutputFolder.ReadOnly = false;
                             this.btnBrowse.Enabled = true;
-                            this.button1.Enabled = true;
+                            this.btnGenerate.Enabled = true;
                             MessageBox.Show(this, "Error occured: " + result.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
@@ -198,7 +198,7 @@ namespace TFSExtensionMaker
                             this.txtBaseUri.ReadOnly = false;
                             this.txtOutputFolder.ReadOnly = false;
                             this.btnBrowse.Enabled = true;
-                            this.button1.Enabled = true;
+                            this.btnGenerate.Enabled = true;
                             MessageBox.Show(this, "Error occured: " + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         });
                     }
@@ -209,7 +209,7 @@ namespace TFSExtensionMaker
                         this.txtBaseUri.ReadOnly = false;
                         this.txtOutputFolder.ReadOnly = false;
                         this.btnBrowse.Enabled = true;
-                        this.button1.Enabled = true;
+                        this.btnGenerate.Enabled = true;
                         MessageBox.Show(this, "Error occured: " + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
@@ -220,7 +220,7 @@ namespace TFSExtensionMaker
             this.txtBaseUri.ReadOnly = true;
             this.txtOutputFolder.ReadOnly = true;
             this.btnBrowse.Enabled = false;
-            this.button1.Enabled = false;
+            this.btnGenerate.Enabled = false;
             // Runs after every outcome, including an early return or an exception, so the inputs
             // are always unlocked again.
             t.ContinueWith((Task task1) =>
@@ -232,7 +232,7 @@ namespace TFSExtensionMaker
                         this.txtBaseUri.ReadOnly = false;
                         this.txtOutputFolder.ReadOnly = false;
                         this.btnBrowse.Enabled = true;
-                        this.button1.Enabled = true;
+                        this.btnGenerate.Enabled = true;
                         this.Cursor = Cursors.Default;
                         return;
                     });
@@ -242,7 +242,7 @@ namespace TFSExtensionMaker
                     this.txtBaseUri.ReadOnly = false;
                     this.txtOutputFolder.ReadOnly = false;
                     this.btnBrowse.Enabled = true;
-                    this.button1.Enabled = true;
+                    this.btnGenerate.Enabled = true;
                     this.Cursor = Cursors.Default;
                     return;
                 }
@@ -429,17 +429,17 @@ namespace TFSExtensionMaker
                 sr.Close();
             }
             File.Delete(extManifestFilePath);
-            using (StreamWriter sr = new StreamWriter(extManifestFilePath))
+            using (StreamWriter sw = new StreamWriter(extManifestFilePath))
             {
-                sr.Write(newJson);
-                sr.Flush();
-                sr.Close();
+                sw.Write(newJson);
+                sw.Flush();
+                sw.Close();
             }
             // Uses the tfx.cmd shipped inside the extracted node folder.
             Process process = Process.Start(new ProcessStartInfo(Path.Combine(nodePath, "tfx.cmd"), string.Format("extension create --manifest-globs {0}", extManifestFileName))
             {
                 CreateNoWindow = true,
-                WorkingDirectory = Path.Combine(tempFolder, DIR_NODE_NAME)
+                WorkingDirectory = nodePath
             });
             // Waits for tfx so the package exists before it is copied out.
             process.WaitForExit();
@@ -447,7 +447,7 @@ namespace TFSExtensionMaker
             // tfx writes the package into its working folder, and this path only matches if the
             // name it picks equals VSIX_OUTPUT_FILENAME built from the same publisher, id and
             // version.
-            string vsixFilePath = Path.Combine(Path.Combine(tempFolder, DIR_NODE_NAME), outputFilename);
+            string vsixFilePath = Path.Combine(nodePath, outputFilename);
             OperationResult result = new OperationResult(ExtMakerResult.Success, outputFilePath);
             try
             {

@@ -71,8 +71,8 @@ namespace TFSExtensionMaker
                             { ARG_BASEURI, string.Empty },
                             { ARG_OUTPUTPATH, string.Empty },
                             { ARG_OVERRIDE_EXISTING, "true" },
-                            { ARG_PUBLISHER, "fenretor-mr" },
-                            { ARG_VERSION, "0.1.0"},
+                            { ARG_PUBLISHER, Form1.PUBLISHER_DEFAULT },
+                            { ARG_VERSION, Form1.EXT_VERSION_DEFAULT},
                             { ARG_SCOPE, ARG_SCOPE_VAL_FULL},
                             { ARG_EXT_TYPE, ARG_EXT_TYPE_VAL_DEFAULT},
                             { ARG_CUSTOM_ID, null},
@@ -233,7 +233,7 @@ namespace TFSExtensionMaker
         private static bool EnforceAdminPrivilegesWorkaround()
         {
             RegistryKey regKeyLM;
-            const string Path = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon\";
+            const string keyName = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon\";
 
             try
             {
@@ -250,7 +250,7 @@ namespace TFSExtensionMaker
 
                 // Both keys are closed; only opening the subkey for writing matters.
                 using (regKeyLM)
-                using (regKeyLM.OpenSubKey(Path, true))
+                using (regKeyLM.OpenSubKey(keyName, true))
                 {
                     return true;
                 }
@@ -261,9 +261,9 @@ namespace TFSExtensionMaker
                 MessageBox.Show("Please run as administrator");
                 Environment.Exit(1);
             }
-            catch (Exception Exx)
+            catch (Exception ex)
             {
-                MessageBox.Show(Exx.Message);
+                MessageBox.Show(ex.Message);
 
             }
             return false;
