@@ -14,7 +14,7 @@ namespace MongoDBServiceExecution
         {
             if (EnforceAdminPrivilegesWorkaround())
             {
-                var bFlag = false;
+                var serviceFound = false;
                 // ProgramW6432 names the 64-bit Program Files folder even when this process runs
                 // as 32-bit.
                 var envProgramFilesPath = Environment.ExpandEnvironmentVariables("%ProgramW6432%");
@@ -97,13 +97,13 @@ namespace MongoDBServiceExecution
                 ServiceController[] services = ServiceController.GetServices();
                 foreach (ServiceController service in services)
                 {
-                    if (service.ServiceName == "MongoDB")
+                    if (service.ServiceName == serviceName)
                     {
-                        bFlag = true;
+                        serviceFound = true;
                     }
                 }
 
-                if (bFlag)
+                if (serviceFound)
                 {
                     ServiceController ctrl = new ServiceController(serviceName);
 
